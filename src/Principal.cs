@@ -34,9 +34,7 @@ namespace Kontroll
                 Application.SetCompatibleTextRenderingDefault(false);
                 Theme.Charger();
 
-                string url = "wss://serveur.example/ws";
-                foreach (var a in args)
-                    if (a.StartsWith("--serveur=")) url = a.Substring(10);
+                string url = Config.Serveur;
                 try
                 {
                     string ini = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "kontroll.ini");
@@ -46,6 +44,9 @@ namespace Kontroll
                             if (l.Trim().StartsWith("serveur=")) url = l.Trim().Substring(8).Trim();
                 }
                 catch { }
+                // Read last, so the command line wins over the ini file.
+                foreach (var a in args)
+                    if (a.StartsWith("--serveur=")) url = a.Substring(10);
 
                 var hote = new Hote(url);
                 Application.Run(hote.Principale);
@@ -107,8 +108,9 @@ namespace Kontroll
             Principale.Shown += (s, e) => cnx.Demarrer();
             Principale.FormClosing += (s, e) =>
             {
-                // Tells the server the session ended before the window closes.
-                if (enSession) cnx.EnvoyerJson(Connexion.Msg("fin"));
+                // Tells the server the session ended before the window closes, and ends it here
+                // too, so held keys and buttons are released.
+                if (enSession) { cnx.EnvoyerJson(Connexion.Msg("fin")); FinSession("Session terminée."); }
             };
         }
 
@@ -125,7 +127,7 @@ namespace Kontroll
         {
             return Connexion.Msg("hote",
                 "id", id, "machine", Environment.MachineName, "utilisateur", Environment.UserName,
-                "os", NomOs(), "version", "1.0.0", "mode", "qs", "plateforme", "windows");
+                "os", NomOs(), "version", Config.Version, "mode", "qs", "plateforme", "windows");
         }
 
         void SurEtat(bool ok)
