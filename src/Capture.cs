@@ -30,7 +30,6 @@ namespace Kontroll
         /// The last frame sent, compared with the next one. Null forces the next frame out.
         /// </summary>
         private Bitmap derniere;
-        private Thread fil;
 
         public Capture(Connexion cnx) { this.cnx = cnx; }
 
@@ -79,8 +78,7 @@ namespace Kontroll
             {
                 if (actif) return;
                 actif = true; enVol = false; Oublier();
-                fil = new Thread(Boucle) { IsBackground = true, Name = "Kontroll-capture" };
-                fil.Start();
+                new Thread(Boucle) { IsBackground = true, Name = "Kontroll-capture" }.Start();
             }
         }
 
