@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using System.IO;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace Kontroll
 {
