@@ -61,8 +61,7 @@ namespace Kontroll
                 {
                     // The state is reported as lost after every attempt, even a failed connect, so
                     // the interface shows it is reconnecting.
-                    if (Connecte) { Connecte = false; Signaler(false); }
-                    else Signaler(false);
+                    Connecte = false; Signaler(false);
                     try { ws.Dispose(); } catch { }
                 }
                 // Waits three seconds between attempts, so an unreachable server is not retried in
