@@ -30,7 +30,7 @@ namespace Kontroll
             TopMost = true;
             ShowInTaskbar = true;
 
-            btOui  = new Bouton("Autoriser (30)", Bouton.Style.Principal);
+            btOui  = new Bouton("Autoriser (" + reste + ")", Bouton.Style.Principal);
             btNon  = new Bouton("Refuser", Bouton.Style.Secondaire);
             // Any close other than this button leaves Accepte false, so refusal, closing the
             // window and expiry all mean no access. Expire tells expiry apart.
